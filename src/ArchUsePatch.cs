@@ -94,7 +94,7 @@ internal static class ArchUsePatch
         PortalTool.RequestDestinationDialog(record);
     }
 
-    private static void Toast(string message) => Toast(message, NotificationType.NOTIFICATION);
+    internal static void Toast(string message) => Toast(message, NotificationType.NOTIFICATION);
 
     /// <summary>
     /// Bad notifications are shown as a red stacking toast; anything else, or a failed red toast,
