@@ -37,10 +37,12 @@ namespace HostStandIn
 
         public ItemInfo Item(string assetName) => Items.GetItemInfo(assetName);
 
-        // Everything the previous world left is destroyed, as a new game session would.
+        // Everything the previous world left is destroyed, as loading a new game session would,
+        // bar what was kept across loads.
         public static void Reset()
         {
-            foreach (var obj in Object.Alive.ToArray()) Object.DestroyImmediate(obj);
+            foreach (var obj in Object.Alive.ToArray())
+                if (!obj.Destroyed && !obj.IsKeptAcrossLoads()) Object.DestroyImmediate(obj);
             Object.FlushDestroyed();
             NotificationMenu.Shown.Clear();
         }

@@ -53,7 +53,15 @@ namespace UnityEngine
             obj.OnDestroyed();
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        // Kept when the host loads another world, as Unity keeps it across scene loads.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            if (target is GameObject go) go.transform.Root.gameObject.KeptAcrossLoads = true;
+        }
+
+        internal bool IsKeptAcrossLoads()
+            => this is GameObject go ? go.transform.Root.gameObject.KeptAcrossLoads
+                : this is Component c && c.gameObject != null && c.gameObject.IsKeptAcrossLoads();
 
         internal static void FlushDestroyed()
         {
@@ -107,7 +115,9 @@ namespace UnityEngine
     public class GameObject : Object
     {
         [NonSerialized] internal readonly List<Component> Components = new();
+        // Set by the host on prefab assets, which lie outside the scene.
         [NonSerialized] public bool IsPrefab;
+        [NonSerialized] internal bool KeptAcrossLoads;
         private bool _activeSelf = true;
 
         public GameObject() : this("New Game Object") { }
