@@ -82,8 +82,10 @@ World.Run(2f);
 survival.DoHardLand();
 Console.WriteLine($"== a hard landing two seconds later: health {survival.health}");
 
-Console.WriteLine("== the player renames the second portal 'Home' and the game switches to German");
+Console.WriteLine("== the player renames the second portal 'Home', moves it two units east and dismantles the third arch; the game switches to German");
 gateB.Rpc_ChangeName("Home");
+gateB.transform.position += new Vector3(2f, 0f, 0f);
+third.Dismantle();
 world.Localization.SetLanguage(Language.German);
 World.Run(2.5f);
 world.Aim(gateB);
