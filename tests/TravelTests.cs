@@ -29,7 +29,8 @@ public class TravelTests
     // The player walks along z in steps of a fifth of a unit, one step a frame.
     private static void Walk(Character player, float x, int fromFifths, int toFifths)
     {
-        for (int z = fromFifths; z <= toFifths; z++)
+        int step = toFifths >= fromFifths ? 1 : -1;
+        for (int z = fromFifths; z != toFifths + step; z += step)
         {
             player.transform.position = new Vector3(x, 0f, z / 5f);
             World.Step();
@@ -64,6 +65,21 @@ public class TravelTests
         Walk(player, 10f, 1, 2);
         Assert.Equal(new Vector3(10f, 0f, 0.4f), player.transform.position);
         Assert.True(TestHost.Toasted("This portal has no destination yet."));
+    }
+
+    [Fact]
+    public void A_knocked_down_or_mounted_player_does_not_travel()
+    {
+        var (world, player, _, _) = TwoPortals();
+        PortalRegistry.Current.SetDestination(TestHost.Record("Portal 1"), TestHost.Record("Portal 2"));
+        player.KnockedDown = true;
+        Walk(player, 10f, -4, 1);
+        player.KnockedDown = false;
+        player.MountedObject = new GameObject("Horse");
+        Walk(player, 10f, 1, -4);
+
+        Assert.Equal(new Vector3(10f, 0f, -0.8f), player.transform.position);
+        Assert.Equal(0, PortalRegistry.Current.LastTravelledTo);
     }
 
     [Fact]
