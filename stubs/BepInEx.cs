@@ -91,20 +91,14 @@ namespace BepInEx.Configuration
         private readonly ConfigFile _file;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile file, T defaultValue)
         {
             _file = file;
-            Section = section;
-            Key = key;
             DefaultValue = defaultValue;
-            Description = description;
             _value = defaultValue;
         }
 
-        internal string Section { get; }
-        internal string Key { get; }
         internal T DefaultValue { get; }
-        internal string Description { get; }
 
         public T Value
         {
@@ -138,7 +132,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(this, defaultValue);
             if (_raw.TryGetValue((section, key), out var text)) entry.SetSerialized(text);
             _entries.Add((section, key, entry.SetSerialized, entry.Serialized, description,
                 Convert.ToString(defaultValue, CultureInfo.InvariantCulture)));

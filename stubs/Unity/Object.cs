@@ -334,7 +334,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -359,7 +358,6 @@ namespace UnityEngine
         // and what was destroyed during the frame goes at its end.
         internal static void Frame(float seconds)
         {
-            Time.deltaTime = seconds;
             Time.time += seconds;
             Time.unscaledTime += seconds;
             Time.frameCount++;
