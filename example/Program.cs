@@ -12,7 +12,7 @@ using SSSGame.UI;
 using TMPro;
 using UnityEngine;
 
-var configDir = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "bifrost-" + Guid.NewGuid().ToString("N")[..8]);
+var configDir = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "AskaTeleportation-" + Guid.NewGuid().ToString("N")[..8]);
 var sessionId = args.Length > 1 ? args[1] : "example-save";
 Directory.CreateDirectory(configDir);
 Paths.ConfigPath = configDir;

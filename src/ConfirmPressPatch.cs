@@ -26,7 +26,7 @@ internal static partial class DestinationDialog
             }
             catch (Exception exception)
             {
-                Plugin.Log.LogError($"{Prefix} the confirm press threw: {exception}");
+                Plugin.Log.LogError($"{DestinationDialog.Prefix} the confirm press threw: {exception}");
                 return true;
             }
         }

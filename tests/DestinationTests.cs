@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace Bifrost.Tests;
+namespace AskaTeleportation.Tests;
 
 public class DestinationTests
 {

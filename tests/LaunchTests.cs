@@ -6,7 +6,7 @@ using SandSailorStudio.Localization;
 using UnityEngine;
 using Xunit;
 
-namespace Bifrost.Tests;
+namespace AskaTeleportation.Tests;
 
 public class LaunchTests
 {
@@ -15,7 +15,7 @@ public class LaunchTests
     {
         var dir = TestHost.NewFolder();
         TestHost.Start(dir);
-        var cfg = File.ReadAllText(Path.Combine(dir, "ixretro.bifrost.cfg"));
+        var cfg = File.ReadAllText(Path.Combine(dir, Plugin.PluginGuid + ".cfg"));
         Assert.Contains("PortalCost = Item_Magic_EyeOfOdin:5", cfg);
         Assert.Contains("RuneRainbow = True", cfg);
         Assert.Contains("RuneColor = #33FF66", cfg);
@@ -36,19 +36,19 @@ public class LaunchTests
         File.WriteAllText(Path.Combine(dir, "ixretro.teleportation.cfg"), "[Portals]\nPortalCost = Item_Magic_EyeOfOdin:2\n");
         File.WriteAllText(Path.Combine(dir, "ixretro.teleportation.dev.cfg"), "dev");
         Directory.CreateDirectory(Path.Combine(dir, "Teleportation"));
-        Directory.CreateDirectory(Path.Combine(dir, "Bifrost"));
+        Directory.CreateDirectory(Path.Combine(dir, PortalStore.RegistryFolder));
         File.WriteAllText(Path.Combine(dir, "Teleportation", "portals-a.json"), "legacy a");
         File.WriteAllText(Path.Combine(dir, "Teleportation", "portals-b.json"), "legacy b");
-        File.WriteAllText(Path.Combine(dir, "Bifrost", "portals-b.json"), "new b");
+        File.WriteAllText(Path.Combine(dir, PortalStore.RegistryFolder, "portals-b.json"), "new b");
 
         TestHost.Start(dir);
         Assert.Equal(2, Plugin.PortalCost.Count);
-        Assert.Contains("PortalCost = Item_Magic_EyeOfOdin:2", File.ReadAllText(Path.Combine(dir, "ixretro.bifrost.cfg")));
+        Assert.Contains("PortalCost = Item_Magic_EyeOfOdin:2", File.ReadAllText(Path.Combine(dir, Plugin.PluginGuid + ".cfg")));
         Assert.False(File.Exists(Path.Combine(dir, "ixretro.teleportation.cfg")));
         Assert.True(File.Exists(Path.Combine(dir, "ixretro.teleportation.cfg.migrated")));
         Assert.Equal("dev", File.ReadAllText(Path.Combine(dir, "ixretro.bifrost.dev.cfg")));
-        Assert.Equal("legacy a", File.ReadAllText(Path.Combine(dir, "Bifrost", "portals-a.json")));
-        Assert.Equal("new b", File.ReadAllText(Path.Combine(dir, "Bifrost", "portals-b.json")));
+        Assert.Equal("legacy a", File.ReadAllText(Path.Combine(dir, PortalStore.RegistryFolder, "portals-a.json")));
+        Assert.Equal("new b", File.ReadAllText(Path.Combine(dir, PortalStore.RegistryFolder, "portals-b.json")));
         Assert.Equal("legacy b", File.ReadAllText(Path.Combine(dir, "Teleportation", "portals-b.json")));
 
         TestHost.Start(dir);

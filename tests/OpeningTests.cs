@@ -7,7 +7,7 @@ using SSSGame.UI;
 using UnityEngine;
 using Xunit;
 
-namespace Bifrost.Tests;
+namespace AskaTeleportation.Tests;
 
 public class OpeningTests
 {

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.VFX;
 using Xunit;
 
-namespace Bifrost.Tests;
+namespace AskaTeleportation.Tests;
 
 public class SyncTests
 {

@@ -13,14 +13,14 @@ using Xunit;
 // Harmony patches and the plugin's state are process-wide.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Bifrost.Tests;
+namespace AskaTeleportation.Tests;
 
 // Starts the plugin as BepInEx and the game do, on the stand-in host.
 internal static class TestHost
 {
     internal static string NewFolder()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "bifrost-tests", Guid.NewGuid().ToString("N"));
+        var dir = Path.Combine(Path.GetTempPath(), "AskaTeleportation.Tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
     }
@@ -30,7 +30,7 @@ internal static class TestHost
     internal static World Start(string configDir = null, string sessionId = "test-save")
     {
         World.Reset();
-        new Harmony("bifrost-tests").UnpatchAll();
+        new Harmony("AskaTeleportation.Tests").UnpatchAll();
         Paths.ConfigPath = configDir ?? NewFolder();
         new Plugin().Load();
         return World.Build(sessionId);

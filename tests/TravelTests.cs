@@ -5,7 +5,7 @@ using SSSGame;
 using UnityEngine;
 using Xunit;
 
-namespace Bifrost.Tests;
+namespace AskaTeleportation.Tests;
 
 public class TravelTests
 {

@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.VFX;
 using Xunit;
 
-namespace Bifrost.Tests;
+namespace AskaTeleportation.Tests;
 
 public class WorldTests
 {
