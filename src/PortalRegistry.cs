@@ -315,8 +315,8 @@ internal sealed class PortalRegistry
 
             PortalRecord? match = null;
 
-            // Arches with id 0 are never matched here; those records are neither updated nor
-            // marked seen and fall to the missing-arch check below.
+            // Arches with id 0 are matched by position alone, as TryFindByArch does, so their
+            // records are marked seen rather than dropped as missing.
             if (id != 0)
             {
                 foreach (var record in _file.Portals)
@@ -325,9 +325,9 @@ internal sealed class PortalRegistry
                     match = record;
                     break;
                 }
-
-                if (match is null && TryBackfillByPosition(pos, id, out match)) changed = true;
             }
+
+            if (match is null && TryBackfillByPosition(pos, id, out match) && id != 0) changed = true;
 
             if (match is not null)
             {

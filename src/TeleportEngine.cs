@@ -16,8 +16,8 @@ namespace AskaTeleportation
     public class TeleportEngine : MonoBehaviour
     {
         /// <summary>
-        /// Added to the player's current height, not the destination's. Standing at y=40, the lift
-        /// puts them at y=60 over the target x/z.
+        /// Added to the higher of the player's current height and the destination's. Standing at
+        /// y=40 with the destination at y=10, the lift puts them at y=60 over the target x/z.
         /// </summary>
         private const float SafeHighLift = 20f;
         /// <summary>
@@ -129,14 +129,14 @@ namespace AskaTeleportation
 
             _destX = destination.x;
             _destZ = destination.z;
-            // destination.y is only a fallback, used when the downward raycast finds no ground.
+            // destination.y is the fallback ground, used when the downward raycast finds none.
             _fallbackY = destination.y;
             _facing = facing;
 
             Vector3 slPos = _character.transform.position;
             // The lift happens before the destination ground is known. Placing the player high
             // over it keeps them clear of whatever loads there.
-            _playerDrive.Teleport(new Vector3(_destX, slPos.y + SafeHighLift, _destZ));
+            _playerDrive.Teleport(new Vector3(_destX, Mathf.Max(slPos.y, destination.y) + SafeHighLift, _destZ));
             // Covers ARRIVING, at most ArriveTimeout plus a frame, with margin.
             SuppressDamageUntil = Time.time + 3.5f;
             PreventHardLand(6f);

@@ -40,20 +40,24 @@ public class SyncTests
     public void An_arch_unloaded_near_the_player_goes_after_three_syncs_and_one_far_away_stays()
     {
         var world = TestHost.Start();
-        var player = TestHost.Player(world, at: Vector3.zero);
+        var player = TestHost.Player(world, jotunBlood: 15, at: Vector3.zero);
         var near = world.SpawnArch(new Vector3(20f, 0f, 0f));
         var far = world.SpawnArch(new Vector3(0f, 0f, 30f));
+        // An arch that reports no id stays loaded near the player and is kept.
+        var noId = world.SpawnArch(new Vector3(-20f, 0f, 0f));
+        noId._uniqueId = 0;
         TestHost.Open(world, player, near);
         TestHost.Open(world, player, far);
+        TestHost.Open(world, player, noId);
         var registry = PortalRegistry.Current;
 
         Object.DestroyImmediate(near.gameObject);
         Object.DestroyImmediate(far.gameObject);
         registry.Sync(ArchTargeting.Loaded, Vector3.zero);
         registry.Sync(ArchTargeting.Loaded, Vector3.zero);
-        Assert.Equal(2, registry.Portals.Count);
+        Assert.Equal(3, registry.Portals.Count);
 
         registry.Sync(ArchTargeting.Loaded, Vector3.zero);
-        Assert.Equal(new[] { "Portal 2" }, System.Linq.Enumerable.Select(registry.Portals, p => p.Name));
+        Assert.Equal(new[] { "Portal 2", "Portal 3" }, System.Linq.Enumerable.Select(registry.Portals, p => p.Name));
     }
 }
