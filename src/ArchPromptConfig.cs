@@ -175,9 +175,7 @@ namespace AskaTeleportation
             string labelKey = attuned ? "prompt.change_destination" : "prompt.open";
             string label = Strings.Get(labelKey);
 
-            // Instantiate returns the base object type, so the copy is cast back before use.
-            PlayerStorageInteractionConfig copy = UnityEngine.Object.Instantiate(original);
-            PlayerStorageInteractionConfig clone = copy != null ? copy.TryCast<PlayerStorageInteractionConfig>() : null;
+            PlayerStorageInteractionConfig clone = UnityEngine.Object.Instantiate(original);
             if (clone == null)
             {
                 WarnOnce("label-clone-" + cloneName, "prompt label not applied: the storage config could not be cloned for " + label);

@@ -135,7 +135,7 @@ internal static partial class DestinationDialog
         }
 
         // The cancel callback is converted at assignment and its managed delegate is held.
-        _cancelHandler = (Action<ConfirmActionMenu>)HandleCancel;
+        _cancelHandler = HandleCancel;
         try { parameters.OnCancel = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<ConfirmActionMenu>>(_cancelHandler); }
         catch (Exception exception)
         {
@@ -449,7 +449,7 @@ internal static partial class DestinationDialog
     private static void AttachValueChanged()
     {
         // Converted once at the AddListener boundary and its managed delegate held.
-        _valueChangedHandler = (Action<int>)HandleValueChanged;
+        _valueChangedHandler = HandleValueChanged;
         _dropdown!.onValueChanged.AddListener(DelegateSupport.ConvertDelegate<UnityAction<int>>(_valueChangedHandler));
     }
 
@@ -548,7 +548,7 @@ internal static partial class DestinationDialog
     {
         // A patch failure is only logged. Without the patch, confirm presumably reaches the game's
         // own handler and HandleConfirm never runs.
-        try { global::HarmonyLib.Harmony.CreateAndPatchAll(typeof(ConfirmPressPatch)); }
+        try { Harmony.CreateAndPatchAll(typeof(ConfirmPressPatch)); }
         catch (Exception exception)
         {
             Plugin.Log.LogWarning($"{Prefix} InputFieldConfirmActionMenu._OnConfirmButtonPressed not patched: {exception.Message}");

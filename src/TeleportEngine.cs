@@ -242,7 +242,7 @@ namespace AskaTeleportation
                     string vname = obj.name;
                     if (vname != null && vname.IndexOf("TPFCamera", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        var follow = ((Cinemachine.CinemachineVirtualCameraBase)vcam).Follow;
+                        var follow = vcam.Follow;
                         if (follow != null)
                         {
                             Plugin.Log.LogInfo($"[Portals][engine] camera pivot '{follow.name}' from vcam '{vname}'");
