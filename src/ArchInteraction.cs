@@ -40,7 +40,7 @@ namespace AskaTeleportation
             catch (Exception) { return true; }
         }
 
-        private static void L(string message) => Plugin.Log.LogInfo($"[Portals][attune] {message}");
+        private static void LogInfo(string message) => Plugin.Log.LogInfo($"[Portals][attune] {message}");
 
         private static void LogOnce(string key, string message)
         {
@@ -220,7 +220,7 @@ namespace AskaTeleportation
                 // Pointers are recorded only on success; every failure path above returns before
                 // this, so TryGetArch never accepts a half-built holder.
                 NoteInjected(injected);
-                L($"injected arch at {PositionText(arch)}");
+                LogInfo($"injected arch at {PositionText(arch)}");
                 reason = null;
                 return true;
             }
@@ -347,11 +347,11 @@ namespace AskaTeleportation
                 // rest of the session.
                 try { _refileFailed.Add(arch.GetInstanceID()); }
                 catch (Exception ex) { LogOnce("refile-mark", $"marking the arch failed: {ex.Message}"); }
-                L($"container unfiled from {fromPath} collection but NOT re-filed - the widget refresh is skipped for this arch");
+                LogInfo($"container unfiled from {fromPath} collection but NOT re-filed - the widget refresh is skipped for this arch");
                 return;
             }
 
-            L($"container unfiled from {fromPath} collection and re-filed into a private one");
+            LogInfo($"container unfiled from {fromPath} collection and re-filed into a private one");
         }
 
         private static void BindAreas(StructureInteractionArea area, List<Interaction> injected)

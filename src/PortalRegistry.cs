@@ -167,10 +167,10 @@ internal sealed class PortalRegistry
             if (existing.AttunedOrder >= maxOrder) maxOrder = existing.AttunedOrder + 1;
         }
 
-        var baked = snapshot.Name ?? "";
+        var archName = snapshot.Name ?? "";
         // An unnamed arch gets "Portal N" with N equal to its attuned order.
-        var name  = string.IsNullOrEmpty(baked) ? $"Portal {maxOrder}" : baked;
-        Plugin.Log.LogInfo($"[Portals][name] attuning arch id {snapshot.UniqueId} as '{name}' (arch name '{baked}')");
+        var name  = string.IsNullOrEmpty(archName) ? $"Portal {maxOrder}" : archName;
+        Plugin.Log.LogInfo($"[Portals][name] attuning arch id {snapshot.UniqueId} as '{name}' (arch name '{archName}')");
         var record = new PortalRecord
         {
             Name          = name,
@@ -387,11 +387,11 @@ internal sealed class PortalRegistry
             // An arch missing from the loaded list says nothing on its own: it
             // may simply not be streamed in yet. Only absence *near the player*,
             // for several syncs running, counts as gone.
-            var ddx = player.x - record.X;
-            var ddz = player.z - record.Z;
+            var dx = player.x - record.X;
+            var dz = player.z - record.Z;
             // Horizontal distance only, compared squared in double: within 25 units on X and Z,
             // regardless of height.
-            if (ddx * ddx + ddz * ddz > DismantleCheckRadius * (double)DismantleCheckRadius)
+            if (dx * dx + dz * dz > DismantleCheckRadius * (double)DismantleCheckRadius)
             {
                 // Moving away resets the count, so misses must be consecutive while the player
                 // stays near.

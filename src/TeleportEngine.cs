@@ -133,10 +133,10 @@ namespace AskaTeleportation
             _fallbackY = destination.y;
             _facing = facing;
 
-            Vector3 slPos = _character.transform.position;
+            Vector3 startPosition = _character.transform.position;
             // The lift happens before the destination ground is known. Placing the player high
             // over it keeps them clear of whatever loads there.
-            _playerDrive.Teleport(new Vector3(_destX, Mathf.Max(slPos.y, destination.y) + SafeHighLift, _destZ));
+            _playerDrive.Teleport(new Vector3(_destX, Mathf.Max(startPosition.y, destination.y) + SafeHighLift, _destZ));
             // Covers ARRIVING, at most ArriveTimeout plus a frame, with margin.
             SuppressDamageUntil = Time.time + 3.5f;
             PreventHardLand(6f);
