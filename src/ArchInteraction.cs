@@ -633,7 +633,7 @@ namespace AskaTeleportation
                 // Renaming makes the name lookup stop matching at once, since Destroy is deferred
                 // to the end of the frame and the same-named holder would otherwise block a retry
                 // as already-injected.
-                holder.name = "PortalDeposit(failed)";
+                holder.name = HolderName + "(failed)";
                 UnityEngine.Object.Destroy(holder);
             }
             catch (Exception ex) { LogOnce("cleanup", $"tearing down a half-built holder failed: {ex.Message}"); }

@@ -88,7 +88,7 @@ internal static class ConfigRename
         try
         {
             var legacy = Path.Combine(Paths.ConfigPath, OldGuid + ".dev.cfg");
-            var dev = Path.Combine(Paths.ConfigPath, "ixretro.bifrost.dev.cfg");
+            var dev = Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".dev.cfg");
             // An existing dev file is never overwritten; the legacy one stays put.
             if (!File.Exists(legacy) || File.Exists(dev)) return;
             File.Move(legacy, dev);
@@ -105,7 +105,7 @@ internal static class ConfigRename
         try
         {
             var legacyDir = Path.Combine(Paths.ConfigPath, OldRegistryFolder);
-            var dir = Path.Combine(Paths.ConfigPath, "Bifrost");
+            var dir = Path.Combine(Paths.ConfigPath, PortalStore.RegistryFolder);
             if (!Directory.Exists(legacyDir)) return;
             Directory.CreateDirectory(dir);
 

@@ -117,7 +117,7 @@ internal static class Strings
         try
         {
             Stream? stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName);
-            if (stream == null) throw new InvalidOperationException("the embedded resource 'Bifrost.Strings.json' is missing");
+            if (stream == null) throw new InvalidOperationException($"the embedded resource '{ResourceName}' is missing");
 
             using (stream)
             using (var reader = new StreamReader(stream))
