@@ -88,7 +88,7 @@ internal static class ArchConfirmDialog
         // offered.
         if (cost == null || (!cost.IsFree && !cost.IsResolved))
         {
-            Toast(Strings.Get("toast.cost_invalid"), NotificationType.Big_Notif);
+            Toast(Strings.Get(Strings.ToastCostInvalid), NotificationType.Big_Notif);
             Plugin.Log.LogWarning($"{Prefix} refused: cost unresolved");
             return false;
         }
@@ -120,14 +120,14 @@ internal static class ArchConfirmDialog
 
         // The question is built once and reused for the dialog, the log and the fallback
         // notification.
-        var question = Strings.Get("dialog.open_for", cost.Describe());
+        var question = Strings.Get(Strings.DialogOpenFor, cost.Describe());
 
         ConfirmActionMenu.ConfirmActionMenuParameters parameters;
         try
         {
             parameters = new ConfirmActionMenu.ConfirmActionMenuParameters
             {
-                Title = Strings.Get("prompt.open"),
+                Title = Strings.Get(Strings.PromptOpen),
                 Message = question,
                 ConfirmMessage = ConfirmCaptionKey,
                 CancelMessage = CancelCaptionKey,
@@ -192,7 +192,7 @@ internal static class ArchConfirmDialog
 
         // If the localizer does not pass raw text through, the dialog may not read as
         // written, so the question is repeated as a plain notification.
-        if (!RawTextRenders(Strings.Get("prompt.open")))
+        if (!RawTextRenders(Strings.Get(Strings.PromptOpen)))
         {
             Plugin.Log.LogWarning(
                 $"{Prefix} the localizer does not pass unknown keys through, so the dialog's " +
@@ -240,7 +240,7 @@ internal static class ArchConfirmDialog
         var registry = PortalRegistry.Current;
         if (registry == null)
         {
-            Toast(Strings.Get("toast.not_ready"), NotificationType.Big_Notif);
+            Toast(Strings.Get(Strings.ToastNotReady), NotificationType.Big_Notif);
             return;
         }
 
@@ -248,7 +248,7 @@ internal static class ArchConfirmDialog
         // cannot record a phantom portal or charge the player's reagent.
         if (!ArchTargeting.TrySnapshot(arch, out var snapshot))
         {
-            Toast(Strings.Get("toast.gone"), NotificationType.Big_Notif);
+            Toast(Strings.Get(Strings.ToastGone), NotificationType.Big_Notif);
             Plugin.Log.LogWarning(
                 $"{Prefix} confirm refused: the arch is gone, dismantled or not built - nothing taken");
             return;
@@ -259,7 +259,7 @@ internal static class ArchConfirmDialog
         if (registry.TryFindByArch(arch, out var existing))
         {
             // Already attuned - nothing is taken.
-            Toast(Strings.Get("toast.already_open", existing.Name));
+            Toast(Strings.Get(Strings.ToastAlreadyOpen, existing.Name));
             return;
         }
 
@@ -268,7 +268,7 @@ internal static class ArchConfirmDialog
         var cost = Plugin.PortalCost;
         if (cost == null || (!cost.IsFree && !cost.IsResolved))
         {
-            Toast(Strings.Get("toast.cost_invalid"), NotificationType.Big_Notif);
+            Toast(Strings.Get(Strings.ToastCostInvalid), NotificationType.Big_Notif);
             Plugin.Log.LogWarning($"{Prefix} confirm refused: cost unresolved");
             return;
         }
@@ -280,7 +280,7 @@ internal static class ArchConfirmDialog
             var inventory = PlayerInventory();
             if (inventory == null)
             {
-                Toast(Strings.Get("toast.not_ready"), NotificationType.Big_Notif);
+                Toast(Strings.Get(Strings.ToastNotReady), NotificationType.Big_Notif);
                 Plugin.Log.LogWarning($"{Prefix} confirm refused: no player inventory");
                 return;
             }
@@ -289,7 +289,7 @@ internal static class ArchConfirmDialog
             try { have = inventory.GetItemQuantity(cost.Info); }
             catch (Exception e)
             {
-                Toast(Strings.Get("toast.not_ready"), NotificationType.Big_Notif);
+                Toast(Strings.Get(Strings.ToastNotReady), NotificationType.Big_Notif);
                 Plugin.Log.LogWarning($"{Prefix} confirm refused: inventory read failed: {e.Message}");
                 return;
             }
@@ -298,7 +298,7 @@ internal static class ArchConfirmDialog
             // removed.
             if (have < cost.Count)
             {
-                Toast(Strings.Get("toast.need_cost", cost.Describe()), NotificationType.Big_Notif);
+                Toast(Strings.Get(Strings.ToastNeedCost, cost.Describe()), NotificationType.Big_Notif);
                 Plugin.Log.LogInfo(
                     $"{Prefix} confirm refused: have {have}, need {cost.Count} {cost.ItemName}");
                 return;
@@ -322,7 +322,7 @@ internal static class ArchConfirmDialog
                 Plugin.Log.LogWarning(
                     $"{Prefix} confirm aborted: removed {consumed} of {cost.Count} {cost.ItemName}");
                 Refund(inventory, cost, consumed);
-                Toast(Strings.Get("toast.need_cost", cost.Describe()), NotificationType.Big_Notif);
+                Toast(Strings.Get(Strings.ToastNeedCost, cost.Describe()), NotificationType.Big_Notif);
                 return;
             }
         }
@@ -340,7 +340,7 @@ internal static class ArchConfirmDialog
 
         PortalNaming.ApplyPortalName(arch, record);
 
-        Toast(Strings.Get("toast.opened", record.Name));
+        Toast(Strings.Get(Strings.ToastOpened, record.Name));
         Plugin.Log.LogInfo(
             $"{Prefix} confirmed: consumed {consumed} {(cost.IsFree ? "(free)" : cost.ItemName)}, attuned {record.Name}");
 

@@ -172,7 +172,7 @@ namespace AskaTeleportation
             }
 
             string cloneName = attuned ? DestinationCloneName : OpenCloneName;
-            string labelKey = attuned ? "prompt.change_destination" : "prompt.open";
+            string labelKey = attuned ? Strings.PromptChangeDestination : Strings.PromptOpen;
             string label = Strings.Get(labelKey);
 
             PlayerStorageInteractionConfig clone = UnityEngine.Object.Instantiate(original);

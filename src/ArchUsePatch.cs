@@ -75,7 +75,7 @@ internal static class ArchUsePatch
         if (arch == null) return;
         var reg = PortalRegistry.Current;
         // No registry yet means no portal can be found or made, so the player gets a red notice.
-        if (reg == null) { Toast(Strings.Get("toast.not_ready"), NotificationType.BAD_NOTIFICATION); return; }
+        if (reg == null) { Toast(Strings.Get(Strings.ToastNotReady), NotificationType.BAD_NOTIFICATION); return; }
 
         // An arch with no record is offered as a new portal rather than a destination chooser.
         if (!reg.TryFindByArch(arch, out var record))
@@ -87,7 +87,7 @@ internal static class ArchUsePatch
         // With fewer than two portals there is nowhere to travel, so the chooser is never opened.
         if (reg.Portals.Count < 2)
         {
-            Toast(Strings.Get("toast.need_two"), NotificationType.BAD_NOTIFICATION);
+            Toast(Strings.Get(Strings.ToastNeedTwo), NotificationType.BAD_NOTIFICATION);
             Plugin.Log.LogInfo("[Portals][destination] refused: only one portal");
             return;
         }

@@ -116,7 +116,7 @@ internal static partial class DestinationDialog
         {
             parameters = new InputFieldConfirmActionMenu.InputFieldConfirmActionMenuParameters
             {
-                Title = Strings.Get("dialog.select_destination"),
+                Title = Strings.Get(Strings.DialogSelectDestination),
                 Message = string.Empty,
                 ConfirmMessage = ConfirmCaptionKey,
                 CancelMessage = CancelCaptionKey,
@@ -598,7 +598,7 @@ internal static partial class DestinationDialog
 
         Forget();
 
-        try { ArchUsePatch.Toast(Strings.Get("toast.window_failed"), NotificationType.ERROR); }
+        try { ArchUsePatch.Toast(Strings.Get(Strings.ToastWindowFailed), NotificationType.ERROR); }
         catch (Exception exception) { Plugin.Log.LogWarning($"{Prefix} the failure toast threw: {exception.Message}"); }
     }
 

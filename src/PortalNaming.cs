@@ -40,7 +40,7 @@ namespace AskaTeleportation
             {
                 Plugin.Log.LogError($"{Prefix} renaming the arch threw: {ex}");
                 // Renaming failures only toast and log; attunement itself is not undone.
-                ArchUsePatch.Toast(Strings.Get("toast.rename_failed"));
+                ArchUsePatch.Toast(Strings.Get(Strings.ToastRenameFailed));
             }
         }
     }

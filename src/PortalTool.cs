@@ -289,7 +289,7 @@ namespace AskaTeleportation
 
             if (registry.TryGetDestination(current, out PortalRecord target)) { TravelTo(current, target); return; }
 
-            ArchUsePatch.Toast(Strings.Get("toast.no_destination"), NotificationType.Warning);
+            ArchUsePatch.Toast(Strings.Get(Strings.ToastNoDestination), NotificationType.Warning);
             Plugin.Log.LogInfo($"[Portals][travel] no destination from {current.Name}");
         }
 
@@ -324,7 +324,7 @@ namespace AskaTeleportation
                 // engine refused with no cooldown; short waits are only logged, so a brief
                 // cooldown does not produce a notice.
                 if (left >= 1f || left <= 0f)
-                    ArchUsePatch.Toast(Strings.Get("toast.settling"), NotificationType.Warning);
+                    ArchUsePatch.Toast(Strings.Get(Strings.ToastSettling), NotificationType.Warning);
                 return;
             }
 
@@ -335,7 +335,7 @@ namespace AskaTeleportation
             _nearby = null;
             _side = 0;
 
-            Toast(Strings.Get("toast.traveled", target.Name));
+            Toast(Strings.Get(Strings.ToastTraveled, target.Name));
             Plugin.Log.LogInfo($"[Portals][travel] {current.Name} -> {target.Name}");
         }
 
@@ -384,11 +384,11 @@ namespace AskaTeleportation
             if (!DestinationDialog.TryOpen(from, options, current, picked =>
             {
                 registry.SetDestination(from, picked);
-                Toast(Strings.Get("toast.now_leads_to", from.Name, picked.Name));
+                Toast(Strings.Get(Strings.ToastNowLeadsTo, from.Name, picked.Name));
             }))
             {
                 Plugin.Log.LogError($"[Portals][destination] the destination window would not open for {from.Name}.");
-                ArchUsePatch.Toast(Strings.Get("toast.window_failed"), NotificationType.Warning);
+                ArchUsePatch.Toast(Strings.Get(Strings.ToastWindowFailed), NotificationType.Warning);
             }
             return true;
         }
