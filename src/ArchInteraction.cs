@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SSSGame;
 using SSSGame.Network;
 using SSSGame.Render;
@@ -25,11 +26,11 @@ namespace AskaTeleportation
         private const string EyeOfOdinPathFragment = "InteractionAreaComplete/StorageInteraction";
 
         internal static readonly List<Structure> Pending = new List<Structure>();
-        private static readonly System.Collections.Generic.HashSet<string> _loggedFailures = new System.Collections.Generic.HashSet<string>();
+        private static readonly HashSet<string> _loggedFailures = new HashSet<string>();
 
         // Arches whose container could not be re-filed into a private collection. The widget refresh
         // is skipped for these arches.
-        private static readonly System.Collections.Generic.HashSet<int> _refileFailed = new System.Collections.Generic.HashSet<int>();
+        private static readonly HashSet<int> _refileFailed = new HashSet<int>();
 
         // Keyed by the arch's instance id. A failure to read counts as unsafe.
         internal static bool WidgetRefreshUnsafe(Structure arch)
@@ -51,7 +52,7 @@ namespace AskaTeleportation
         // ------------------------------------------------------------ find / state
 
         // Pointer registry of the interactions TryInject placed, not a name lookup.
-        private static readonly System.Collections.Generic.HashSet<nint> _injected = new System.Collections.Generic.HashSet<nint>();
+        private static readonly HashSet<nint> _injected = new HashSet<nint>();
 
         /// <summary>
         /// This is a name lookup under the arch's area, so it is true for any child named
@@ -238,7 +239,7 @@ namespace AskaTeleportation
         private static StorageInteraction KeepMenuStorageOnly(GameObject cloneActivation)
         {
             StorageInteraction keep = null;
-            Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<StorageInteraction> storages = cloneActivation.GetComponents<StorageInteraction>();
+            Il2CppArrayBase<StorageInteraction> storages = cloneActivation.GetComponents<StorageInteraction>();
             int count = storages != null ? storages.Length : 0;
             for (int i = 0; i < count; i++)
             {
@@ -478,7 +479,7 @@ namespace AskaTeleportation
             sourceContainer = null;
             try
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<StorageInteraction> all = Resources.FindObjectsOfTypeAll<StorageInteraction>();
+                Il2CppArrayBase<StorageInteraction> all = Resources.FindObjectsOfTypeAll<StorageInteraction>();
                 int total = all != null ? all.Length : 0;
                 for (int i = 0; i < total; i++)
                 {
@@ -555,7 +556,7 @@ namespace AskaTeleportation
 
         private static StorageInteraction FindStorage(Transform holder, StorageInteraction.StorageInteractionType want)
         {
-            Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<StorageInteraction> storages = holder.GetComponentsInChildren<StorageInteraction>(true);
+            Il2CppArrayBase<StorageInteraction> storages = holder.GetComponentsInChildren<StorageInteraction>(true);
             int count = storages != null ? storages.Length : 0;
             for (int i = 0; i < count; i++)
             {
@@ -586,7 +587,7 @@ namespace AskaTeleportation
         {
             try
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> comps = go.GetComponents<T>();
+                Il2CppArrayBase<T> comps = go.GetComponents<T>();
                 int count = comps != null ? comps.Length : 0;
                 for (int i = 0; i < count; i++)
                 {
@@ -618,7 +619,7 @@ namespace AskaTeleportation
             // Forget the pointers before the holder is destroyed.
             try
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Interaction> own = holder.GetComponentsInChildren<Interaction>(true);
+                Il2CppArrayBase<Interaction> own = holder.GetComponentsInChildren<Interaction>(true);
                 int c = own != null ? own.Length : 0;
                 for (int i = 0; i < c; i++)
                 {

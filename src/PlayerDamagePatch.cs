@@ -17,7 +17,7 @@ namespace AskaTeleportation
             {
                 // The window is measured in Time.time seconds; while it is open the original
                 // DoHardLand is skipped.
-                if (UnityEngine.Time.time < TeleportEngine.SuppressDamageUntil)
+                if (Time.time < TeleportEngine.SuppressDamageUntil)
                 {
                     if (Plugin.DebugLogging) Plugin.Log.LogInfo("Teleport: hard-land fall damage suppressed (teleport window).");
                     // Returning false from a Harmony prefix skips the original method.

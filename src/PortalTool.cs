@@ -65,7 +65,7 @@ namespace AskaTeleportation
             LocalCharacter = _character;
             _engine = GetComponent<TeleportEngine>();
             if (_character == null)
-                Plugin.Log.LogWarning($"PortalTool: Character not resolved in Start; will retry each frame.");
+                Plugin.Log.LogWarning("PortalTool: Character not resolved in Start; will retry each frame.");
         }
 
         private void Update()

@@ -11,7 +11,7 @@ namespace AskaTeleportation
         public string SessionId { get; set; }
 
         /// <summary>
-        /// UniqueId of a portal record.
+        /// AttunedOrder of a portal record.
         /// </summary>
         public int LastTravelledTo { get; set; }
 

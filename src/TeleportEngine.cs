@@ -225,7 +225,7 @@ namespace AskaTeleportation
         }
 
         // Finds the Follow target of the active virtual camera whose name contains "TPFCamera".
-        private UnityEngine.Transform ResolveCameraPivot()
+        private Transform ResolveCameraPivot()
         {
             try
             {
