@@ -26,7 +26,7 @@ namespace AskaTeleportation
         public int AttunedOrder { get; set; }
 
         /// <summary>
-        /// Stored alongside AttunedOrder; the picker sorts by name and AttunedOrder only.
+        /// AttunedOrder of the portal this one leads to; 0 while it has no destination.
         /// </summary>
         public int DestinationOrder { get; set; }
     }
